@@ -1,0 +1,36 @@
+using INFO;
+using Newtonsoft.Json;
+using RestSharp;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace BLL
+{
+    public class BLLAplicacao
+    {
+        public async void BoRegistrarAplicacao()
+        {
+            try
+            {
+                await Task.Run(() =>
+                {                   
+                    var restClient = new RestClient("https://certificado.provedor.example/");
+                    var request = new RestRequest("v0/oauth/application/", Method.POST);
+                    request.AddHeader("Accept", "application/json");
+                    request.Parameters.Clear();
+                    var ap = new INFOAplicacao() { Nome = ".Net VIDaaS Connect", URIs = new List<string>() { "http://www.empresa.example" }, Email = "contato@empresa.example", Comentarios = "VIDaaS Connect versão para Desktop" };
+                    request.AddParameter("application/json", JsonConvert.SerializeObject(ap), ParameterType.RequestBody);               
+                    var response = restClient.Execute(request);
+                    if (!response.IsSuccessful)
+                        throw new InvalidOperationException(JsonConvert.DeserializeObject<string>(response.Content));
+                    var apl = JsonConvert.DeserializeObject<INFOAplicacaoParametro>(response.Content);
+                });
+            }
+            catch(Exception ex)
+            {
+                throw ex;
+            }
+        }
+    }
+}
