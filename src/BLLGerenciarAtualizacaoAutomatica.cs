@@ -375,7 +375,7 @@ namespace BLL
                 processInfo.UseShellExecute = true;
                 processInfo.FileName = AppDomain.CurrentDomain.BaseDirectory + "atualizacao\\appAtualizacao.exe";
                 processInfo.WindowStyle = ProcessWindowStyle.Normal;
-                processInfo.Verb = "runas";
+                if (OperatingSystem.IsWindows()) processInfo.Verb = "runas";
                 Process.Start(processInfo);
             }
             catch (Exception e)

@@ -1,0 +1,6 @@
+namespace BLL.Interfaces
+{
+    public interface IBLLGerenciarAtualizacaoAutomatica
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace INFO
+{
+    public class INFOAssinaturaParametro
+    {
+        public string JsonRetornoAPI { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace INFO
+{
+    public class INFOEncryptParametro
+    {
+        public string JsonRetornoAPI { get; set; }
+    }
+}

@@ -1,0 +1,19 @@
+namespace INFO
+{
+    public enum ACAO_NAMED_PIPE
+    {
+        ASSINATURA_COM_CRYPTOALG,
+        ASSINATURA_SEM_CRYPTOALG,
+        ENCRYPT
+    }
+
+    public class INFONamedPipe
+    {
+        public int ACAONamedPipe { get; set; }
+        public string Alias { get; set; }
+        public string ValorBase64 { get; set; }
+        public string HashAlgorithm { get; set; }
+        public string SignatureFormat { get; set; }
+        public string PaddingMethod { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace INFO
+{
+    public class INFOProxy
+    {
+        public string IdProxy { get; set; }
+        public bool IsProxySistema { get; set; }
+        public bool IsProxyManual { get; set; }
+        public string HTTP { get; set; }
+        public string Porta { get; set; }
+        public bool IsAutenticacaoProxy { get; set; }
+        public string Usuario { get; set; }
+        public string Senha { get; set; }
+        public string NaoUtilizarProxyEnderecos { get; set; }
+    }
+}

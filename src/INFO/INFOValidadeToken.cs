@@ -1,0 +1,8 @@
+namespace INFO
+{
+    public class INFOValidadeToken
+    {
+        public string CertificateFingerprint { get; set; }
+        public int TempoValidade { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    internal static class Ambiente
+    {
+        [ModuleInitializer]
+        internal static void Iniciar()
+        {
+            DAL.DALConexao.CaminhoBanco = NovoBanco();
+        }
+
+        internal static string NovoBanco()
+        {
+            return Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N") + ".db");
+        }
+    }
+}
