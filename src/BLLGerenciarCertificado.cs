@@ -474,7 +474,7 @@ namespace BLL
             System.Security.Cryptography.X509Certificates.X509Certificate2 objCert = null;
             try
             {
-                objCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Text.Encoding.UTF8.GetBytes(base64));
+                objCert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(base64));
             }
             catch (System.Exception ex)
             {
@@ -621,7 +621,7 @@ namespace BLL
                 lstCertificados = new List<X509Certificate2>();
                 foreach (string item in lstBase64)
                 {
-                    System.Security.Cryptography.X509Certificates.X509Certificate2 objcert = new System.Security.Cryptography.X509Certificates.X509Certificate2(System.Text.Encoding.UTF8.GetBytes(item));
+                    System.Security.Cryptography.X509Certificates.X509Certificate2 objcert = new System.Security.Cryptography.X509Certificates.X509Certificate2(Convert.FromBase64String(item));
                     lstCertificados.Add(objcert);
                 }
             }
