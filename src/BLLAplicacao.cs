@@ -9,14 +9,14 @@ namespace BLL
 {
     public class BLLAplicacao
     {
-        public async void BoRegistrarAplicacao()
+        public async Task BoRegistrarAplicacao()
         {
             try
             {
                 await Task.Run(() =>
                 {                   
-                    var restClient = new RestClient("https://certificado.provedor.example/");
-                    var request = new RestRequest("v0/oauth/application/", Method.POST);
+                    var restClient = new RestClient(BLLGlobal.Instance.UrlVidas);
+                    var request = new RestRequest("oauth/application/", Method.POST);
                     request.AddHeader("Accept", "application/json");
                     request.Parameters.Clear();
                     var ap = new INFOAplicacao() { Nome = ".Net VIDaaS Connect", URIs = new List<string>() { "http://www.empresa.example" }, Email = "contato@empresa.example", Comentarios = "VIDaaS Connect versão para Desktop" };
@@ -25,6 +25,8 @@ namespace BLL
                     if (!response.IsSuccessful)
                         throw new InvalidOperationException(JsonConvert.DeserializeObject<string>(response.Content));
                     var apl = JsonConvert.DeserializeObject<INFOAplicacaoParametro>(response.Content);
+                    BLLGlobal.Instance.ClientId = apl.ClientId;
+                    BLLGlobal.Instance.ClientSecret = apl.ClientSecret;
                 });
             }
             catch(Exception ex)

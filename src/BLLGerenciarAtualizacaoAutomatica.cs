@@ -181,11 +181,11 @@ namespace BLL
 
             try
             {
-                var request = new RestRequest($"https://storage.googleapis.com/your-bucket-id/{fileName}", Method.GET);
+                var request = new RestRequest($"{BLLGlobal.Instance.UrlBucket}{fileName}", Method.GET);
 
-                if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y")) BLLGlobal.LOG.Info(string.Format(" Classe:  BLLGerenciarAtualizacaoAutomatica --> Método: {0} --> Request - https://storage.googleapis.com/your-bucket-id/{1}"
+                if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y")) BLLGlobal.LOG.Info(string.Format(" Classe:  BLLGerenciarAtualizacaoAutomatica --> Método: {0} --> Request - {1}{2}"
                     , MethodBase.GetCurrentMethod().DeclaringType
-                    , fileName));
+                    , BLLGlobal.Instance.UrlBucket, fileName));
 
                 var client = new RestClient(BLLGlobal.Instance.UrlAtualizacao);
 
@@ -244,10 +244,10 @@ namespace BLL
             try
             {
                 var client = new RestClient(BLLGlobal.Instance.UrlAtualizacao);
-                var request = new RestRequest("https://storage.googleapis.com/your-bucket-id/update_configuration.json", Method.GET);
+                var request = new RestRequest(BLLGlobal.Instance.UrlBucket + "update_configuration.json", Method.GET);
 
-                if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y")) BLLGlobal.LOG.Info(string.Format(" Classe:  BLLGerenciarAtualizacaoAutomatica --> Método: {0} --> Request - https://storage.googleapis.com/your-bucket-id/update_configuration.json"
-                    , MethodBase.GetCurrentMethod().DeclaringType));
+                if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y")) BLLGlobal.LOG.Info(string.Format(" Classe:  BLLGerenciarAtualizacaoAutomatica --> Método: {0} --> Request - {1}update_configuration.json"
+                    , MethodBase.GetCurrentMethod().DeclaringType, BLLGlobal.Instance.UrlBucket));
 
                 BLLProxy.SetProxyToRestClient(ref client);
 
