@@ -17,7 +17,9 @@ namespace Security.Tests
 
         internal static string NovoBanco()
         {
-            return Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N") + ".db");
+            var banco = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N") + ".db");
+            AppDomain.CurrentDomain.ProcessExit += (origem, evento) => File.Delete(banco);
+            return banco;
         }
     }
 }
