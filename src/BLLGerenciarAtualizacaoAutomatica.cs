@@ -210,8 +210,8 @@ namespace BLL
 
                 if (response.Length == 0)
                 {
-                    if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y")) BLLGlobal.LOG.Info(string.Format(" Classe:  BLLGerenciarAtualizacaoAutomatica --> Método: {0} --> Error in Execute Request - https://storage.googleapis.com/your-bucket-id/update_configuration.json"
-                        , MethodBase.GetCurrentMethod().DeclaringType));
+                    if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y")) BLLGlobal.LOG.Info(string.Format(" Classe:  BLLGerenciarAtualizacaoAutomatica --> Método: {0} --> Error in Execute Request - {1}{2}"
+                        , MethodBase.GetCurrentMethod().DeclaringType, BLLGlobal.Instance.UrlBucket, fileName));
 
                     throw new InvalidOperationException();
                 }
@@ -270,8 +270,8 @@ namespace BLL
 
                 if (!response.IsSuccessful)
                 {
-                    if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y")) BLLGlobal.LOG.Info(string.Format(" Classe:  BLLGerenciarAtualizacaoAutomatica --> Método: {0} --> Error in Execute Request - https://storage.googleapis.com/your-bucket-id/update_configuration.json"
-                        , MethodBase.GetCurrentMethod().DeclaringType));
+                    if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y")) BLLGlobal.LOG.Info(string.Format(" Classe:  BLLGerenciarAtualizacaoAutomatica --> Método: {0} --> Error in Execute Request - {1}update_configuration.json"
+                        , MethodBase.GetCurrentMethod().DeclaringType, BLLGlobal.Instance.UrlBucket));
 
                     throw new InvalidOperationException(response.Content);
                 }
@@ -373,7 +373,7 @@ namespace BLL
                 ProcessStartInfo processInfo = new ProcessStartInfo();
                 processInfo.CreateNoWindow = false;
                 processInfo.UseShellExecute = true;
-                processInfo.FileName = AppDomain.CurrentDomain.BaseDirectory + "atualizacao\\appAtualizacao.exe";
+                processInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "atualizacao", "appAtualizacao.exe");
                 processInfo.WindowStyle = ProcessWindowStyle.Normal;
                 if (OperatingSystem.IsWindows()) processInfo.Verb = "runas";
                 Process.Start(processInfo);

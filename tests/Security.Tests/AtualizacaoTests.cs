@@ -60,23 +60,25 @@ namespace Security.Tests
             using (var zip = new MemoryStream())
             {
                 using (var arquivo = new ZipArchive(zip, ZipArchiveMode.Create, true))
-                using (var escritor = new StreamWriter(arquivo.CreateEntry("leiame.txt").Open()))
-                    escritor.Write("versao nova");
+                {
+                    using (var escritor = new StreamWriter(arquivo.CreateEntry("leiame.txt").Open()))
+                        escritor.Write("versao nova");
+                    var entrada = arquivo.CreateEntry("appAtualizacao.exe");
+                    entrada.ExternalAttributes = Convert.ToInt32("100755", 8) << 16;
+                    using (var escritor = new StreamWriter(entrada.Open()))
+                        escritor.Write("#!/bin/sh\ntouch '" + marcador + "'\n");
+                }
                 bll.GravarArquivoAtualizacaoDisco(new INFOAtualizacao { ArquivoAtualizacaoBase64 = Convert.ToBase64String(zip.ToArray()) });
             }
             bll.IniciarAtualizacaoLocal();
             Assert.Equal("versao nova", File.ReadAllText(Path.Combine(baseDir, "atualizacao", "leiame.txt")));
             Assert.False(File.Exists(baseDir + "atualizacao\\atualizacao.zip"));
 
-            var atualizador = baseDir + "atualizacao\\appAtualizacao.exe";
-            File.WriteAllText(atualizador, "#!/bin/sh\ntouch '" + marcador + "'\n");
-            File.SetUnixFileMode(atualizador, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             bll.AtualizarProgramaLocal();
             var relogio = Stopwatch.StartNew();
             while (!File.Exists(marcador) && relogio.ElapsedMilliseconds < 10000)
                 Thread.Sleep(50);
             Assert.True(File.Exists(marcador));
-            File.Delete(atualizador);
         }
     }
 }
