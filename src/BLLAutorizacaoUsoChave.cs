@@ -96,16 +96,16 @@ namespace BLL
                         if (infoProxy.IsProxySistema)
                         {
                             // Se vai utilizar o Proxy do Sistema Operacional 
-                            restClient.Proxy = WebRequest.GetSystemWebProxy();
+                            result.Proxy = WebRequest.GetSystemWebProxy();
                             if (!string.IsNullOrEmpty(infoProxy.Usuario) && !string.IsNullOrEmpty(infoProxy.Senha))
-                                restClient.Proxy.Credentials = new NetworkCredential(Criptografia.Criptografia.DecryptString(infoProxy.Usuario, Criptografia.Criptografia.Key, Criptografia.Criptografia.IV), Criptografia.Criptografia.DecryptString(infoProxy.Senha, Criptografia.Criptografia.Key, Criptografia.Criptografia.IV));
+                                result.Proxy.Credentials = new NetworkCredential(Criptografia.Criptografia.DecryptString(infoProxy.Usuario, Criptografia.Criptografia.Key, Criptografia.Criptografia.IV), Criptografia.Criptografia.DecryptString(infoProxy.Senha, Criptografia.Criptografia.Key, Criptografia.Criptografia.IV));
                             else
-                                restClient.Proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
+                                result.Proxy.Credentials = CredentialCache.DefaultNetworkCredentials;
                         }
                         else if (infoProxy.IsProxyManual)
                         {
                             // Se vai utilizar o Proxy Manual
-                            var proxyObject = new WebProxy(infoProxy.HTTP.Replace("http://", ""), Int16.Parse(infoProxy.Porta));
+                            var proxyObject = new WebProxy(infoProxy.HTTP.Replace("http://", ""), int.Parse(infoProxy.Porta));
                             if (infoProxy.IsAutenticacaoProxy)
                             {
                                 if (!string.IsNullOrEmpty(infoProxy.Usuario))
@@ -115,12 +115,12 @@ namespace BLL
                             }
                             if (infoProxy.NaoUtilizarProxyEnderecos != null)
                             {
-                                foreach (char c in infoProxy.NaoUtilizarProxyEnderecos) {
-                                    proxyObject.BypassArrayList.Add(c);
+                                foreach (var endereco in infoProxy.NaoUtilizarProxyEnderecos.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)) {
+                                    proxyObject.BypassArrayList.Add(endereco);
                                 }
                             }
-                            restClient.Proxy = proxyObject;
-                            restClient.Timeout = 20000;
+                            result.Proxy = proxyObject;
+                            result.Timeout = 20000;
                         }
                     }
 

@@ -23,7 +23,7 @@ namespace BLL
             }
             else if (infoProxy.IsProxyManual)
             {
-                var proxyObject = new WebProxy(infoProxy.HTTP.Replace("http://", ""), Int16.Parse(infoProxy.Porta));
+                var proxyObject = new WebProxy(infoProxy.HTTP.Replace("http://", ""), int.Parse(infoProxy.Porta));
                 if (infoProxy.IsAutenticacaoProxy)
                     proxyObject.Credentials = ObterCredenciais(infoProxy);
                 if (infoProxy.NaoUtilizarProxyEnderecos != null)

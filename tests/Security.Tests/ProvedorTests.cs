@@ -62,6 +62,35 @@ namespace Security.Tests
         }
 
         [Fact]
+        public async Task PedidoDoQrCodePassaPeloProxyManualSalvoOsEnderecosDaExcecao()
+        {
+            var banco = DAL.DALConexao.CaminhoBanco;
+            var (urlVidas, urlTrustedServices) = (BLLGlobal.Instance.UrlVidas, BLLGlobal.Instance.UrlTrustedServices);
+            DAL.DALConexao.CaminhoBanco = Ambiente.NovoBanco();
+            try
+            {
+                // The stand-in is also the proxy; psc.invalid resolves only through it.
+                var proxy = new Uri(provedor.Endereco);
+                new BLLProxy().InserirConfiguracaoProxy(new INFOProxy { IdProxy = Guid.NewGuid().ToString(), IsProxyManual = true, HTTP = "http://" + proxy.Host, Porta = proxy.Port.ToString(), NaoUtilizarProxyEnderecos = "intranet.empresa.example;outro.example" });
+                BLLGlobal.Instance.UrlVidas = "http://psc.invalid/v0/";
+                BLLGlobal.Instance.UrlTrustedServices = "http://psc.invalid/";
+                var qrcode = await new BLLAutorizacaoUsoChave().BoSolicitarAutorizacaoUsoChavePrivada("11122233344", INFOEnum.TIPO_AUTENTICACAO.QRCODE, null, null);
+                Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, qrcode.Item2.Take(4));
+
+                // A proxy that refuses every connection; the stand-in's address is in the bypass list.
+                new BLLProxy().InserirConfiguracaoProxy(new INFOProxy { IdProxy = Guid.NewGuid().ToString(), IsProxyManual = true, HTTP = "http://127.0.0.1", Porta = "1", NaoUtilizarProxyEnderecos = "intranet.empresa.example;" + proxy.Host });
+                BLLGlobal.Instance.UrlVidas = provedor.Endereco + "v0/";
+                BLLGlobal.Instance.UrlTrustedServices = provedor.Endereco;
+                Assert.NotNull(await new BLLAutorizacaoUsoChave().BoSolicitarAutorizacaoUsoChavePrivada("11122233344", INFOEnum.TIPO_AUTENTICACAO.QRCODE, null, null));
+            }
+            finally
+            {
+                DAL.DALConexao.CaminhoBanco = banco;
+                (BLLGlobal.Instance.UrlVidas, BLLGlobal.Instance.UrlTrustedServices) = (urlVidas, urlTrustedServices);
+            }
+        }
+
+        [Fact]
         public async Task CodigoDeAutorizacaoSoDepoisDeAprovado()
         {
             var bll = new BLLAutorizacaoUsoChave();
