@@ -11,7 +11,7 @@ namespace DAL
         {
             using (var conexao = DALConexao.Abrir(Tabela))
                 return DALConexao.Consultar(conexao, "SELECT versao, atualizacao_obrigatoria, arquivo_base64 FROM atualizacao ORDER BY rowid DESC",
-                    l => new INFOAtualizacao { Versao = l.GetString(0), IsAtualizacaoObrigatoria = l.GetBoolean(1), ArquivoAtualizacaoBase64 = l.IsDBNull(2) ? null : l.GetString(2) });
+                    l => new INFOAtualizacao { Versao = l.GetString(0), IsAtualizacaoObrigatoria = l.GetBoolean(1), ArquivoAtualizacaoBase64 = DALConexao.Texto(l, 2) });
         }
 
         public bool RemoverTodasAtualizacoes()

@@ -36,6 +36,11 @@ namespace DAL
             return lista;
         }
 
+        internal static string Texto(SqliteDataReader leitor, int coluna)
+        {
+            return leitor.IsDBNull(coluna) ? null : leitor.GetString(coluna);
+        }
+
         private static SqliteCommand Comando(SqliteConnection conexao, string sql, (string, object)[] parametros)
         {
             var comando = conexao.CreateCommand();

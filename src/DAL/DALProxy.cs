@@ -24,14 +24,9 @@ namespace DAL
             using (var conexao = DALConexao.Abrir(Tabela))
                 return DALConexao.Consultar(conexao, "SELECT * FROM proxy", l => new INFOProxy
                 {
-                    IdProxy = Texto(l, 0), IsProxySistema = l.GetBoolean(1), IsProxyManual = l.GetBoolean(2), HTTP = Texto(l, 3), Porta = Texto(l, 4),
-                    IsAutenticacaoProxy = l.GetBoolean(5), Usuario = Texto(l, 6), Senha = Texto(l, 7), NaoUtilizarProxyEnderecos = Texto(l, 8)
+                    IdProxy = DALConexao.Texto(l, 0), IsProxySistema = l.GetBoolean(1), IsProxyManual = l.GetBoolean(2), HTTP = DALConexao.Texto(l, 3), Porta = DALConexao.Texto(l, 4),
+                    IsAutenticacaoProxy = l.GetBoolean(5), Usuario = DALConexao.Texto(l, 6), Senha = DALConexao.Texto(l, 7), NaoUtilizarProxyEnderecos = DALConexao.Texto(l, 8)
                 }).FirstOrDefault();
-        }
-
-        private static string Texto(Microsoft.Data.Sqlite.SqliteDataReader leitor, int coluna)
-        {
-            return leitor.IsDBNull(coluna) ? null : leitor.GetString(coluna);
         }
     }
 }
