@@ -6,6 +6,8 @@ using System;
 using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace BLL
@@ -24,12 +26,13 @@ namespace BLL
                     var restClient = new RestClient(BLLGlobal.Instance.UrlVidas);
                     BLLProxy.SetProxyToRestClient(ref restClient);
                     var request = new RestRequest("oauth/authorize/", Method.GET);
+                    BLLGlobal.Instance.CodeVerifier = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
                     request.AddHeader("content-type", "x-www-form-urlencoded");
                     request.AddParameter("response_type", "code");
                     request.AddParameter("client_id", BLLGlobal.Instance.ClientId);
                     request.AddParameter("redirect_uri", "http://www.empresa.example");
                     request.AddParameter("state", "");
-                    request.AddParameter("code_challenge", "E9Melhoa2OwvFrEMTJguCHaoeK1t8URWbuGJSstw-cM");
+                    request.AddParameter("code_challenge", Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(BLLGlobal.Instance.CodeVerifier))));
                     request.AddParameter("code_challenge_method", "S256");
                     request.AddParameter("login_hint", cpfcnpj);
                     if (tipoAutenticacao == INFOEnum.TIPO_AUTENTICACAO.QRCODE)

@@ -20,7 +20,7 @@ namespace BLL
             {
                 ClientId = BLLGlobal.Instance.ClientId,
                 ClientSecret = BLLGlobal.Instance.ClientSecret,
-                CodeVerifier = "dBjftJeZ4CVP-mB92K27uhbUJU1p1r_wW1gFWFOEjXk",
+                CodeVerifier = BLLGlobal.Instance.CodeVerifier,
                 GrantType = "authorization_code",
                 CodigoAutorizacao = codigoAutorizacao,
                 RedirectUri = "http://www.signer.example"

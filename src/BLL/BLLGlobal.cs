@@ -13,6 +13,7 @@ namespace BLL
         public string UrlBucket { get; set; } = "https://storage.googleapis.com/your-bucket-id/";
         public string ClientId { get; set; }
         public string ClientSecret { get; set; }
+        public string CodeVerifier { get; set; }
         public string TokenAcesso { get; set; }
         public string DescricaoAplicacao { get; set; }
         public string GravaLogCompleto { get; set; } = "N";

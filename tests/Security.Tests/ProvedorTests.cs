@@ -45,9 +45,11 @@ namespace Security.Tests
             Assert.True(Guid.TryParse(qrcode.Item1, out _));
             Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, qrcode.Item2.Take(4));
             Assert.Equal(".Net VIDaaS Connect", BLLGlobal.Instance.DescricaoAplicacao);
+            var verificador = BLLGlobal.Instance.CodeVerifier;
 
             var sessao = await provedor.ObterToken("11122233344", INFOEnum.TIPO_AUTENTICACAO.PUSH, 600);
             Assert.Equal(600, sessao.ExpiresIn);
+            Assert.NotEqual(verificador, BLLGlobal.Instance.CodeVerifier);
 
             var clientId = BLLGlobal.Instance.ClientId;
             BLLGlobal.Instance.ClientId = "desconhecido";
