@@ -66,7 +66,7 @@ namespace BLL
                     ptrCertContext = IntPtr.Zero;
                     string strContainterName = certificado.Thumbprint;
                     BLL.Wrapper.Wrapper.CRYPT_KEY_PROV_INFO objKeyProvider = new CRYPT_KEY_PROV_INFO();
-                    objKeyProvider.ProvName = "Valid Cryptographic Provider";
+                    objKeyProvider.ProvName = (provider == INFOEnum.TIPO_SERVICE_PROVIDER.CSP) ? "Valid Cryptographic Provider" : "VALID Key Storage Provider";
                     BLLGlobal.LOG.Info($" Classe:  {this.GetType().Name} --> Método: {System.Reflection.MethodBase.GetCurrentMethod().Name} --> Certificate: Thumbprint - {certificado.Thumbprint} : {certificado.SubjectName}");
                     objKeyProvider.ContainerName = strContainterName;
                     objKeyProvider.ProvType = (uint)((provider == INFOEnum.TIPO_SERVICE_PROVIDER.CSP) ? 1 : 0);
@@ -76,13 +76,21 @@ namespace BLL
                     objKeyProvider.KeySpec = 0x2;
                     ptrCertContext = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CRYPT_KEY_PROV_INFO)));
                     Marshal.StructureToPtr(objKeyProvider, ptrCertContext, false);
-                    if (CertSetCertificateContextProperty(ptrCertHandle, 2, (uint)0, ptrCertContext))
+                    try
                     {
-                        blnCertificadoGravadoSucesso = true;
+                        if (CertSetCertificateContextProperty(ptrCertHandle, 2, (uint)0, ptrCertContext))
+                        {
+                            blnCertificadoGravadoSucesso = true;
+                        }
+                        else
+                        {
+                            throw new System.Exception("Não foi possível inserir o certificado.");
+                        }
                     }
-                    else
+                    finally
                     {
-                        throw new System.Exception("Não foi possível inserir o certificado.");
+                        Marshal.DestroyStructure<CRYPT_KEY_PROV_INFO>(ptrCertContext);
+                        Marshal.FreeHGlobal(ptrCertContext);
                     }
                 }
             }
@@ -495,7 +503,7 @@ namespace BLL
                 string [] nodes = objCert.Subject.Split(new string[] { "," }, StringSplitOptions.None) ;
                 foreach(string strNode in nodes)
                 {
-                    if (strNode.Contains("CN"))
+                    if (strNode.Contains("CN="))
                     {
                         strCPFCNPJ = strNode.Split(new string[] { ":" }, StringSplitOptions.None)[1];
                     }

@@ -85,6 +85,7 @@ int CertSetCertificateContextProperty(void *cert, uint32_t prop, uint32_t flags,
     *copy = *info;
     memcpy(copy + 1, info->ContainerName, container);
     memcpy((unsigned char *)(copy + 1) + container, info->ProvName, name);
+    place_strings(copy, container);
     pthread_mutex_lock(&lock);
     Entry *e = find(der, len);
     if (e) {

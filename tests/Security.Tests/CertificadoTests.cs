@@ -115,6 +115,7 @@ namespace Security.Tests
             Assert.Equal("CSP", bll.ObterInfoCspCng());
             Assert.True(bll.IsProviderNameChanged(INFO.INFOEnum.TIPO_SERVICE_PROVIDER.CNG));
             Assert.Equal(0u, Marca(NoStore(marcado)).Value.ProvType);
+            Assert.Equal("VALID Key Storage Provider", Marca(NoStore(marcado)).Value.ProvName);
         }
 
         [Fact]
@@ -141,6 +142,7 @@ namespace Security.Tests
             var base64 = Convert.ToBase64String(marcado.RawData);
             Assert.Equal(marcado.Thumbprint, bll.ObterCertificado(base64).Thumbprint);
             Assert.Equal("12345678901", bll.ObterCPFCNPJDoCertificado(base64));
+            Assert.Equal("12345678000195", bll.ObterCPFCNPJDoCertificado(Convert.ToBase64String(NovoCertificado("EMPRESA:12345678000195, OU=RFB e-CNPJ A1").RawData)));
             Assert.Equal(new[] { marcado.Thumbprint, semMarca.Thumbprint }, bll.ListarCertificados(new() { base64, Convert.ToBase64String(semMarca.RawData) }).Select(c => c.Thumbprint));
             bll.IsCertificadoGravadoWindowsSucesso(marcado);
             Assert.Equal("12345678901", bll.ObterCPFCNPJDoThumbprint(marcado.Thumbprint.ToLower()));
