@@ -23,7 +23,7 @@ namespace BLL
                     request.AddParameter("application/json", JsonConvert.SerializeObject(ap), ParameterType.RequestBody);               
                     var response = restClient.Execute(request);
                     if (!response.IsSuccessful)
-                        throw new InvalidOperationException(JsonConvert.DeserializeObject<string>(response.Content));
+                        throw new InvalidOperationException(JsonConvert.DeserializeObject(response.Content)?.ToString());
                     var apl = JsonConvert.DeserializeObject<INFOAplicacaoParametro>(response.Content);
                     BLLGlobal.Instance.ClientId = apl.ClientId;
                     BLLGlobal.Instance.ClientSecret = apl.ClientSecret;

@@ -78,7 +78,7 @@ namespace BLL
 
                         }
                         else
-                            throw new InvalidOperationException(JsonConvert.DeserializeObject<string>(response.Content));
+                            throw new InvalidOperationException(JsonConvert.DeserializeObject(response.Content)?.ToString());
                     }
                     // PREPARANDO ENVIO PARA OBTENÇÃO DO QR CODE 
                     var token = response.ResponseUri.Query.Substring(response.ResponseUri.Query.IndexOf('=') + 1);
@@ -151,7 +151,7 @@ namespace BLL
                 {
                     if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y"))
                         BLLGlobal.LOG.Error(" Classe:  BLLAutorizacaoUsoChave --> Método: BoSolicitarAutorizacaoUsoChavePrivada --> Erro: " + ex.Message);
-                    if (ex.Message == "ProxyAuthenticationRequired" || ex.Message.Contains("authenticationrequired"))
+                    if (ex.Message == "ProxyAuthenticationRequired" || ex.Message.Replace(" ", "").ToLower().Contains("authenticationrequired"))
                         TokenImagemQRCode = new Tuple<string, byte[]>("ProxyAuthenticationRequired", new byte[] { });
                     else
                         TokenImagemQRCode = null;

@@ -37,7 +37,7 @@ namespace BLL
             restReq.AddParameter("redirect_uri", objTokenAutorizacao.RedirectUri);
             IRestResponse restResponse = restClient.Execute(restReq);
             if (!restResponse.IsSuccessful)
-                throw new InvalidOperationException(JsonConvert.DeserializeObject<string>(restResponse.Content));
+                throw new InvalidOperationException(JsonConvert.DeserializeObject(restResponse.Content)?.ToString());
             objFormUrlEncoded = JsonConvert.DeserializeObject<INFOTokenAutorizacaoParametro>(restResponse.Content);
             return objFormUrlEncoded;
         }

@@ -35,6 +35,17 @@ namespace Security.Tests
             Assert.False(string.IsNullOrEmpty(BLLGlobal.Instance.ClientId));
             Assert.NotEqual(anterior, BLLGlobal.Instance.ClientId);
             Assert.False(string.IsNullOrEmpty(BLLGlobal.Instance.ClientSecret));
+
+            var urlVidas = BLLGlobal.Instance.UrlVidas;
+            BLLGlobal.Instance.UrlVidas = provedor.Endereco + "inexistente/";
+            try
+            {
+                await Assert.ThrowsAsync<InvalidOperationException>(() => new BLLAplicacao().BoRegistrarAplicacao());
+            }
+            finally
+            {
+                BLLGlobal.Instance.UrlVidas = urlVidas;
+            }
         }
 
         [Fact]
