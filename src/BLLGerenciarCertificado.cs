@@ -55,7 +55,7 @@ namespace BLL
                     objX509store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
                     objX509store.Add(certificado);
                     System.IntPtr ptrCertHandle = System.IntPtr.Zero;
-                    IntPtr ptrCertContext = IntPtr.Zero;
+                    IntPtr ptrKeyProvider = IntPtr.Zero;
                     foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 objcert in objX509store.Certificates)
                     {
                         if (certificado.Thumbprint.Equals(objcert.Thumbprint))
@@ -63,22 +63,20 @@ namespace BLL
                             ptrCertHandle = objcert.Handle;
                         }
                     }
-                    ptrCertContext = IntPtr.Zero;
-                    string strContainterName = certificado.Thumbprint;
                     BLL.Wrapper.Wrapper.CRYPT_KEY_PROV_INFO objKeyProvider = new CRYPT_KEY_PROV_INFO();
                     objKeyProvider.ProvName = (provider == INFOEnum.TIPO_SERVICE_PROVIDER.CSP) ? "Valid Cryptographic Provider" : "VALID Key Storage Provider";
                     BLLGlobal.LOG.Info($" Classe:  {this.GetType().Name} --> Método: {System.Reflection.MethodBase.GetCurrentMethod().Name} --> Certificate: Thumbprint - {certificado.Thumbprint} : {certificado.SubjectName}");
-                    objKeyProvider.ContainerName = strContainterName;
+                    objKeyProvider.ContainerName = certificado.Thumbprint;
                     objKeyProvider.ProvType = (uint)((provider == INFOEnum.TIPO_SERVICE_PROVIDER.CSP) ? 1 : 0);
                     objKeyProvider.Flags = 0;
                     objKeyProvider.ProvParam = 0;
                     objKeyProvider.rgProvParam = IntPtr.Zero;
                     objKeyProvider.KeySpec = 0x2;
-                    ptrCertContext = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CRYPT_KEY_PROV_INFO)));
-                    Marshal.StructureToPtr(objKeyProvider, ptrCertContext, false);
+                    ptrKeyProvider = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(CRYPT_KEY_PROV_INFO)));
+                    Marshal.StructureToPtr(objKeyProvider, ptrKeyProvider, false);
                     try
                     {
-                        if (CertSetCertificateContextProperty(ptrCertHandle, 2, (uint)0, ptrCertContext))
+                        if (CertSetCertificateContextProperty(ptrCertHandle, 2, 0, ptrKeyProvider))
                         {
                             blnCertificadoGravadoSucesso = true;
                         }
@@ -89,8 +87,8 @@ namespace BLL
                     }
                     finally
                     {
-                        Marshal.DestroyStructure<CRYPT_KEY_PROV_INFO>(ptrCertContext);
-                        Marshal.FreeHGlobal(ptrCertContext);
+                        Marshal.DestroyStructure<CRYPT_KEY_PROV_INFO>(ptrKeyProvider);
+                        Marshal.FreeHGlobal(ptrKeyProvider);
                     }
                 }
             }
@@ -119,16 +117,16 @@ namespace BLL
                     {
                         if (!this.ObterCPFCNPJDoCertificado(Convert.ToBase64String(objcert.RawData)).Equals(string.Empty) && objcert.HasPrivateKey)
                         {
-                            uint UIRandomNumberGenerator = 0;
+                            uint cbData = 0;
                             try
                             {
                                 System.IntPtr ptrCertHandle = objcert.Handle;
-                                if (CertGetCertificateContextProperty(ptrCertHandle, 2, IntPtr.Zero, ref UIRandomNumberGenerator))
+                                if (CertGetCertificateContextProperty(ptrCertHandle, 2, IntPtr.Zero, ref cbData))
                                 {
                                     try
                                     {
-                                        IntPtr pvData = Marshal.AllocHGlobal((int)UIRandomNumberGenerator);
-                                        if (CertGetCertificateContextProperty(ptrCertHandle, 0x2, pvData, ref UIRandomNumberGenerator))
+                                        IntPtr pvData = Marshal.AllocHGlobal((int)cbData);
+                                        if (CertGetCertificateContextProperty(ptrCertHandle, 0x2, pvData, ref cbData))
                                         {
                                             CRYPT_KEY_PROV_INFO kpi = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pvData, typeof(CRYPT_KEY_PROV_INFO));
                                             if (kpi.ProvName != null)
@@ -182,16 +180,16 @@ namespace BLL
                     {
                         if (!this.ObterCPFCNPJDoCertificado(Convert.ToBase64String(objcert.RawData)).Equals(string.Empty) && objcert.HasPrivateKey)
                         {
-                            uint UIRandomNumberGenerator = 0;
+                            uint cbData = 0;
                             try
                             {
                                 System.IntPtr ptrCertHandle = objcert.Handle;
-                                if (CertGetCertificateContextProperty(ptrCertHandle, 2, IntPtr.Zero, ref UIRandomNumberGenerator))
+                                if (CertGetCertificateContextProperty(ptrCertHandle, 2, IntPtr.Zero, ref cbData))
                                 {
                                     try
                                     {
-                                        IntPtr pvData = Marshal.AllocHGlobal((int)UIRandomNumberGenerator);
-                                        if (CertGetCertificateContextProperty(ptrCertHandle, 0x2, pvData, ref UIRandomNumberGenerator))
+                                        IntPtr pvData = Marshal.AllocHGlobal((int)cbData);
+                                        if (CertGetCertificateContextProperty(ptrCertHandle, 0x2, pvData, ref cbData))
                                         {
                                             CRYPT_KEY_PROV_INFO kpi = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pvData, typeof(CRYPT_KEY_PROV_INFO));
                                             if (kpi.ProvName != null)
@@ -248,7 +246,7 @@ namespace BLL
         /// <returns>Provider do Certificado.</returns>
         public string ObterInfoCspCng()
         {
-            string UISCert = string.Empty;
+            string strTipoProvider = string.Empty;
             try
             {
                 if (objDalCertificado == null)
@@ -265,16 +263,16 @@ namespace BLL
                     {
                         if (!this.ObterCPFCNPJDoCertificado(Convert.ToBase64String(objcert.RawData)).Equals(string.Empty) && objcert.HasPrivateKey)
                         {
-                            uint UIRandomNumberGenerator = 0;
+                            uint cbData = 0;
                             try
                             {
                                 System.IntPtr ptrCertHandle = objcert.Handle;
-                                if (CertGetCertificateContextProperty(ptrCertHandle, 2, IntPtr.Zero, ref UIRandomNumberGenerator))
+                                if (CertGetCertificateContextProperty(ptrCertHandle, 2, IntPtr.Zero, ref cbData))
                                 {
                                     try
                                     {
-                                        IntPtr pvData = Marshal.AllocHGlobal((int)UIRandomNumberGenerator);
-                                        if (CertGetCertificateContextProperty(ptrCertHandle, 0x2, pvData, ref UIRandomNumberGenerator))
+                                        IntPtr pvData = Marshal.AllocHGlobal((int)cbData);
+                                        if (CertGetCertificateContextProperty(ptrCertHandle, 0x2, pvData, ref cbData))
                                         {
                                             CRYPT_KEY_PROV_INFO kpi = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pvData, typeof(CRYPT_KEY_PROV_INFO));
                                             if (kpi.ProvName != null)
@@ -312,27 +310,27 @@ namespace BLL
                                 {
                                     if (!this.ObterCPFCNPJDoCertificado(Convert.ToBase64String(objcert.Current.RawData)).Equals(string.Empty) && objcert.Current.HasPrivateKey && objcert.Current.Thumbprint.Equals(certCSP.Item2.Thumbprint))
                                     {
-                                        uint UIRandomNumberGenerator = 0;
+                                        uint cbData = 0;
                                         try
                                         {
                                             System.IntPtr ptrCertHandle = objcert.Current.Handle;
-                                            if (CertGetCertificateContextProperty(ptrCertHandle, 2, IntPtr.Zero, ref UIRandomNumberGenerator))
+                                            if (CertGetCertificateContextProperty(ptrCertHandle, 2, IntPtr.Zero, ref cbData))
                                             {
                                                 try
                                                 {
-                                                    IntPtr pvData = Marshal.AllocHGlobal((int)UIRandomNumberGenerator);
-                                                    if (CertGetCertificateContextProperty(ptrCertHandle, 0x2, pvData, ref UIRandomNumberGenerator))
+                                                    IntPtr pvData = Marshal.AllocHGlobal((int)cbData);
+                                                    if (CertGetCertificateContextProperty(ptrCertHandle, 0x2, pvData, ref cbData))
                                                     {
                                                         CRYPT_KEY_PROV_INFO kpi = (CRYPT_KEY_PROV_INFO)Marshal.PtrToStructure(pvData, typeof(CRYPT_KEY_PROV_INFO));
                                                         if (kpi.ProvName != null)
                                                         {
                                                             if (kpi.ProvName.Trim().Equals("Valid Cryptographic Provider"))
                                                             {
-                                                                UISCert = "CSP";
+                                                                strTipoProvider = "CSP";
                                                             }
                                                             else if (kpi.ProvName.Trim().Equals("VALID Key Storage Provider"))
                                                             {
-                                                                UISCert = "CNG";
+                                                                strTipoProvider = "CNG";
                                                             }
                                                             
                                                         }
@@ -352,7 +350,7 @@ namespace BLL
                     if (!blnStatus)
                     {
                         BLLGlobal.LOG.Info($" Classe:  {this.GetType().Name} --> Método: {System.Reflection.MethodBase.GetCurrentMethod().Name} --> Certificate Not Found - Possibly for being registered as CNG: Thumbprint - {certDB.Item2.Thumbprint} : {certDB.Item2.Subject}");
-                        bool blnSucesso = this.IsCertificadoGravadoWindowsSucesso(certDB.Item2, INFOEnum.TIPO_SERVICE_PROVIDER.CSP);
+                        this.IsCertificadoGravadoWindowsSucesso(certDB.Item2, INFOEnum.TIPO_SERVICE_PROVIDER.CSP);
                     }
 
                 }
@@ -363,7 +361,7 @@ namespace BLL
             {
                 throw ex;
             }
-            return UISCert;
+            return strTipoProvider;
         }
         /// <summary>
         /// Regrava os certificados instalados com o tipo de provider informado.
