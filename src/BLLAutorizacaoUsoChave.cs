@@ -83,7 +83,6 @@ namespace BLL
                     // PREPARANDO ENVIO PARA OBTENÇÃO DO QR CODE 
                     var token = response.ResponseUri.Query.Substring(response.ResponseUri.Query.IndexOf('=') + 1);
                     var tokenHandler = new JwtSecurityTokenHandler();
-                    var tokenHandled = tokenHandler.ReadToken(token);
                     var tokenDesc = tokenHandler.ReadToken(token) as JwtSecurityToken;
                     BLLGlobal.Instance.DescricaoAplicacao = tokenDesc.Payload["applicationName"].ToString();
                     if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y"))
@@ -127,7 +126,7 @@ namespace BLL
                         }
                     }
 
-                    using (var httpResp = (HttpWebResponse)result.GetResponse())
+                    using (var httpResp = result.GetResponse())
                     {
                         using (Stream stream = httpResp.GetResponseStream())
                         {
