@@ -51,11 +51,11 @@ namespace BLL
                     if (!response.IsSuccessful)
                     {
                         var bllGerenciarCertificado = new BLLGerenciarCertificado();
-                        var autorizationTokenName = bllGerenciarCertificado.ObterCerticatefingerprintDoAlias(alias_certificate);
-                        if (autorizationTokenName != string.Empty)
+                        var strCertificateFingerprint = bllGerenciarCertificado.ObterCerticatefingerprintDoAlias(alias_certificate);
+                        if (strCertificateFingerprint != string.Empty)
                         {
                             var bllGerenciarTokenAutorizacao = new BLLGerenciarTokenAutorizacao();
-                            bllGerenciarTokenAutorizacao.RemoverTokenAutorizacao(autorizationTokenName);
+                            bllGerenciarTokenAutorizacao.RemoverTokenAutorizacao(strCertificateFingerprint);
                         }
                         if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y"))
                             BLLGlobal.LOG.Info(" Classe:  BLLAssinarDados() --> JSON retornado do PSC: " + response.Content);

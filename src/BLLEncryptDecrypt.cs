@@ -35,22 +35,22 @@ namespace BLL
                     request.AddHeader("Accept", "application/json");
                     request.AddHeader("Content-type", "application/json");
                     restClient.AddDefaultHeader("Authorization", string.Format("{0} {1}", "Bearer", BLLGlobal.Instance.TokenAcesso));
-                    var hash = new INFOEncrypt();
-                    hash.CertificateAlias = alias_certificate;
-                    hash.Data = objInfoNamedPipe.ValorBase64;
+                    var objEncrypt = new INFOEncrypt();
+                    objEncrypt.CertificateAlias = alias_certificate;
+                    objEncrypt.Data = objInfoNamedPipe.ValorBase64;
                     
                     if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y"))
-                        BLLGlobal.LOG.Info(" Classe:  BLLEncrypt() --> JSON enviado ao PSC: " + JsonConvert.SerializeObject(hash, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
-                    request.AddParameter("text/json", JsonConvert.SerializeObject(hash, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }), ParameterType.RequestBody);
+                        BLLGlobal.LOG.Info(" Classe:  BLLEncrypt() --> JSON enviado ao PSC: " + JsonConvert.SerializeObject(objEncrypt, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }));
+                    request.AddParameter("text/json", JsonConvert.SerializeObject(objEncrypt, new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore }), ParameterType.RequestBody);
                     var response = restClient.Execute(request);
                     if (!response.IsSuccessful)
                     {
                         var bllGerenciarCertificado = new BLLGerenciarCertificado();
-                        var autorizationTokenName = bllGerenciarCertificado.ObterCerticatefingerprintDoAlias(alias_certificate);
-                        if (autorizationTokenName != string.Empty)
+                        var strCertificateFingerprint = bllGerenciarCertificado.ObterCerticatefingerprintDoAlias(alias_certificate);
+                        if (strCertificateFingerprint != string.Empty)
                         {
                             var bllGerenciarTokenAutorizacao = new BLLGerenciarTokenAutorizacao();
-                            bllGerenciarTokenAutorizacao.RemoverTokenAutorizacao(autorizationTokenName);
+                            bllGerenciarTokenAutorizacao.RemoverTokenAutorizacao(strCertificateFingerprint);
                         }
                         if (BLLGlobal.Instance.GravaLogCompleto.Equals("Y"))
                             BLLGlobal.LOG.Info(" Classe:  BLLEncrypt() --> JSON retornado do PSC: " + response.Content);

@@ -69,12 +69,12 @@ namespace BLL
         public INFOAtualizacao ObterUltimaVersaoBaseLocalServer(string pStrVersao)
         {
             INFOAtualizacao objInfoAtualizacao = null;
-            DAL.DALAtualizacaoAutomatica objDalAtualicao = null;
+            DAL.DALAtualizacaoAutomatica objDalAtualizacao = null;
 
             try
             {
-                objDalAtualicao = new DAL.DALAtualizacaoAutomatica();
-                objInfoAtualizacao = objDalAtualicao.ListarAtualizacao().FirstOrDefault();
+                objDalAtualizacao = new DAL.DALAtualizacaoAutomatica();
+                objInfoAtualizacao = objDalAtualizacao.ListarAtualizacao().FirstOrDefault();
             }
             catch (Exception e)
             {

@@ -15,7 +15,7 @@ namespace BLL
     {
         public INFOTokenAutorizacaoParametro BoObterTokenAutorizacao(string codigoAutorizacao)
         {
-            INFOTokenAutorizacaoParametro objFormUrlEncoded = null;
+            INFOTokenAutorizacaoParametro objTokenAutorizacaoParametro = null;
             INFOTokenAutorizacao objTokenAutorizacao = new INFOTokenAutorizacao()
             {
                 ClientId = BLLGlobal.Instance.ClientId,
@@ -38,8 +38,8 @@ namespace BLL
             IRestResponse restResponse = restClient.Execute(restReq);
             if (!restResponse.IsSuccessful)
                 throw new InvalidOperationException(JsonConvert.DeserializeObject(restResponse.Content)?.ToString());
-            objFormUrlEncoded = JsonConvert.DeserializeObject<INFOTokenAutorizacaoParametro>(restResponse.Content);
-            return objFormUrlEncoded;
+            objTokenAutorizacaoParametro = JsonConvert.DeserializeObject<INFOTokenAutorizacaoParametro>(restResponse.Content);
+            return objTokenAutorizacaoParametro;
         }
         /// <summary>
         /// Insere o token no banco de dados.
